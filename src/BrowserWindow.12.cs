@@ -42,7 +42,7 @@ namespace Sollenia.SharedUi
             checks["differentPeerStillNotifies"]=!await ReadingConversation(notification("7",doc,"43"));
             checks["differentAccountCannotSuppress"]=!await ReadingConversation(notification("8",doc,"42"));
             checks["staleDocumentCannotSuppress"]=!await ReadingConversation(notification("7","stale-document-id","42"));
-            var group=notification("7",doc,"42"); group.Url="https://test.site.example/?p=messages&group=42";
+            var group=notification("7",doc,"42"); group.Url=Policy.Origin+"/?p=messages&group=42";
             checks["groupCannotBeConfusedWithDirectPeer"]=!await ReadingConversation(group);
             var call=notification("7",doc,"42"); call.Kind="call"; call.Id="call:aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
             checks["incomingCallNeverSuppressedByReadingChat"]=!await ReadingConversation(call);

@@ -28,7 +28,7 @@ var sameAfterClose=Desktop("desktopNotification",823,"94");await post(sameAfterC
 var visible=visibleNotifications.First(hd).Item;
 checks["groupMetadataIsReadOnlyAndBoundToNotice"]=visible.ConversationType=="group"&&visible.ConversationId=="94"
 &&!visible.CanReply&&!visible.CanRead&&!visible.CanAnswer&&!visible.CanDecline
-&&visible.Url=="https://test.portal.example/?p=notifications&open=823&sv_sig=v1.1.9999999999.aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
+&&visible.Url==Policy.Origin+"/?p=notifications&open=823&sv_sig=v1.1.9999999999.aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
 checks["differentGroupShowsWithoutClosingPrior"]=prior.IsVisible&&ticket.IsVisible&&pendingNotifications.Count==0;
 // Group "093" differs from "93" only by a leading zero; the check expects its group metadata to be
 // dropped rather than normalised.

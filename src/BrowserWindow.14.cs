@@ -43,7 +43,7 @@ namespace Sollenia.SharedUi
                 doc = doc,
                 site = "7",
                 id = id.ToString(),
-                url = "https://test.messenger.example/?p=messages&with=" + (col ? "42" : "77"),
+                url = Policy.Origin + "/?p=messages&with=" + (col ? "42" : "77"),
                 title = col ? "Ольга" : "Максим",
                 text = col ? "Немає в мережі" : "Перше нове повідомлення може бути довгим, і воно не повинно штовхати Всі.",
                 time = "21:" + ((id - 900) % 60).ToString("00")
@@ -139,7 +139,7 @@ namespace Sollenia.SharedUi
 
             // Unix time in seconds plus 60, so the sample call stays live for a minute.
             var expires = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds + 60L;
-            await post(new { v = 1, type = "sollenia.notification", doc = doc, site = "7", id = "call:4123456789abcdef0123456789abcdef", kind = "call", title = "Вхідний дзвінок", subtitle = "Олена", url = "https://test.messenger.example/?p=messages&with=42", actions = new[] { "answer", "decline" }, callKind = "video", expiresAt = expires, realtime = true });
+            await post(new { v = 1, type = "sollenia.notification", doc = doc, site = "7", id = "call:4123456789abcdef0123456789abcdef", kind = "call", title = "Вхідний дзвінок", subtitle = "Олена", url = Policy.Origin + "/?p=messages&with=42", actions = new[] { "answer", "decline" }, callKind = "video", expiresAt = expires, realtime = true });
             // The call is expected to become the pinned ticket and to show on screen even while
             // the stack is scrolled.
             await WaitQa(() => ticket.Item.Kind == "call" && ticket.IsExposed, 5000);

@@ -16,14 +16,14 @@ namespace Sollenia.SharedUi
         /// </summary>
         private static async Task SmokeAsync(Dictionary<string, object> checks, string directory)
         {
-            dd state = new dd();
+            ReplyQaHost state = new ReplyQaHost();
             NotificationItem message = new NotificationItem { Kind = "message", Id = "message:800", Title = "Олена", Body = "Привіт! Ти вже вдома? 😊", CanReply = true, CanRead = true, Silent = true };
             state.opened = 0;
             state.actions = 0;
             state.action = "";
             DesktopNotificationCard messageCard = new DesktopNotificationCard(message, true);
-            messageCard.OpenRequested = new Func<Task<bool>>(state.aii);
-            messageCard.ActionRequested = new Func<string, string, Task<NotificationActionResult>>(state.aij);
+            messageCard.OpenRequested = new Func<Task<bool>>(state.Open);
+            messageCard.ActionRequested = new Func<string, string, Task<NotificationActionResult>>(state.Act);
             messageCard.Show();
             // Delays give the card time to show and handlers time to finish before state is read;
             // shortening them can make checks read stale values.
@@ -38,7 +38,7 @@ namespace Sollenia.SharedUi
             SaveCard(messageCard, System.IO.Path.Combine(directory, "message-panel-144dpi.png"), 144);
             // Swaps in a different action handler before pressing read, so the expected action
             // count rises from 1 to 2.
-            messageCard.ActionRequested = new Func<string, string, Task<NotificationActionResult>>(state.aik);
+            messageCard.ActionRequested = new Func<string, string, Task<NotificationActionResult>>(state.Actionable);
             messageCard.QaClick("read");
             await Task.Delay(40);
             checks["readButtonInvokesOnlyReadAndClosesAfterAck"] = state.actions == 2 && state.action == "read" && messageCard.IsClosed;
@@ -62,10 +62,10 @@ namespace Sollenia.SharedUi
                 {
                     // A fresh probe per button keeps the counts from earlier presses out of this
                     // check.
-                    de probe = new de { ail = state, calls = 0, opens = 0, actual = "" };
+                    CallReplyQaHost probe = new CallReplyQaHost { message = state, calls = 0, opens = 0, actual = "" };
                     DesktopNotificationCard callCard = new DesktopNotificationCard(call, true);
-                    callCard.ActionRequested = new Func<string, string, Task<NotificationActionResult>>(probe.aim);
-                    callCard.OpenRequested = new Func<Task<bool>>(probe.ain);
+                    callCard.ActionRequested = new Func<string, string, Task<NotificationActionResult>>(probe.Act);
+                    callCard.OpenRequested = new Func<Task<bool>>(probe.Open);
                     callCard.Show();
                     await Task.Delay(50);
                     if (action == "answer")

@@ -18,7 +18,6 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using Sollenia.ProtectedNotifications;
 
 namespace Sollenia.SharedUi {
     internal sealed partial class BrowserWindow : Window {
@@ -34,7 +33,7 @@ namespace Sollenia.SharedUi {
             // so the navigation below and everything it loads are answered by that handler.
             core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested+=ServeQaResource;
-            core.Navigate("https://test.messenger.example/?qa-native-314=1");
+            core.Navigate(Policy.Origin+"/?qa-native-314=1");
             // A fixed delay before polling up to 5000 ms for the page to report that notifications
             // are ready.
             await System.Threading.Tasks.Task.Delay(900);
@@ -42,7 +41,7 @@ namespace Sollenia.SharedUi {
             result["isolatedQaProfile"]=dataPath.Contains("SharedPreview-QA-");
             result["nativeToolbarRemoved"]=toolbarChrome.Parent==null && toolbarChrome.Visibility==Visibility.Collapsed && status.Visibility==Visibility.Collapsed;
             result["standardWindowControls"]=WindowStyle==WindowStyle.SingleBorderWindow && ResizeMode==ResizeMode.CanResize;
-            result["versionAndRoutes"]=await core.ExecuteScriptAsync("solleniaHostInfo.version==='3.1.14'&&solleniaHostInfo.updatesRoute==='https://test.messenger.example/?p=profile&section=app&native_updates=1'")=="true";
+            result["versionAndRoutes"]=await core.ExecuteScriptAsync("solleniaHostInfo.version==='3.1.14'&&solleniaHostInfo.updatesRoute==='"+Policy.Origin+"/?p=profile&section=app&native_updates=1'")=="true";
             // This replaces the page's proof and action hooks. The action stub records each
             // payload in __qaActions and acknowledges it with ok:true after 160 ms, so the reply
             // panel only closes once that acknowledgment arrives.
@@ -56,7 +55,7 @@ namespace Sollenia.SharedUi {
             await QaQueuedGroupNotifications(result, doc, showNotification);
             await QaConcurrentNotifications(result, doc, showNotification, directory);
             await QaCrossDeviceCallDismissals(result, doc, showNotification);
-            var message=new{schema=1, type="sollenia.notification", documentId=doc, account="7", id="message:100", kind="message", title="Олена · локальна перевірка", body="Привіт, це зміст нового повідомлення", url="https://test.messenger.example/?p=messages&with=42", avatar="", actions=new[]{"reply","read"}, qa=true};
+            var message=new{schema=1, type="sollenia.notification", documentId=doc, account="7", id="message:100", kind="message", title="Олена · локальна перевірка", body="Привіт, це зміст нового повідомлення", url=Policy.Origin+"/?p=messages&with=42", avatar="", actions=new[]{"reply","read"}, qa=true};
             await showNotification(message);
             await WaitQa(()=>QaActionsReady, 5000);
             var first=ticket;
@@ -161,7 +160,7 @@ namespace Sollenia.SharedUi {
             await core.ExecuteScriptAsync("generalField.value='Зміна';generalField.dispatchEvent(new Event('input',{bubbles:true}))");
             result["generalFormStillProtectsClose"]=await Dirty();
             result["qaDisabledUpdates"]=updateTimer==null && updateReady==null;
-            result["strictNotificationTargets"]=NotificationTarget(message.url) && !NotificationTarget("https://test.messenger.example/?p=logout") && !NotificationTarget("https://example.invalid/?p=messages&with=42");
+            result["strictNotificationTargets"]=NotificationTarget(message.url) && !NotificationTarget(Policy.Origin+"/?p=logout") && !NotificationTarget("https://example.invalid/?p=messages&with=42");
             await QaNewCardActions(result, directory);
             // This is a constant and not a measurement.
             result["noRealMessagesCallsOrLogins"]=true;

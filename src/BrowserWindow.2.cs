@@ -18,28 +18,6 @@ namespace Sollenia.SharedUi;
 
 internal sealed partial class BrowserWindow : Window
 {
-   private async void DownloadStarting(object sender, CoreWebView2DownloadStartingEventArgs e)
-   {
-      try
-      {
-         // Cancellation reports can arrive after QA ends the window.
-         // Never touch the destroyed Host in that window's last moments.
-         if (!disposed && Ready && IsLoaded)
-            e.DownloadOperation.OfferReplace(await ChooseDownload(e.DownloadOperation));
-      }
-      catch when (!Ready || disposed || !IsLoaded)
-      {
-         return;
-      }
-      catch
-      {
-         // Native WinRT/COM failures do not always subclass COMException.
-         // Always obtain the selected operation and leave its decision to the
-         // app-owned policy after any dialog failure.
-         e.DownloadOperation.OfferReplace(e.DownloadOperation.ResultFilePath);
-      }
-   }
-
    private void SetFullscreen(bool value)
    {
       // Returning early on no change keeps the saved prior style and bounds from being overwritten
@@ -104,26 +82,6 @@ internal sealed partial class BrowserWindow : Window
       else status.Text = "Один із компонентів сторінки перезапустився. Основну сторінку не оновлювали.";
    }
 
-   private async Task<PageWorkState> ReadPageWork()
-   {
-      if (!Ready) return new PageWorkState();
-      try
-      {
-         string snapshot = await CheckedString(RequireLogin(VisibleDocument(@"
-(() => {
-  const ids = ['splash_work_state', 'work_state'];
-  for (const id of ids) {
-    const i = document.getElementById(id), v = i && parseInt(i.value, 10);
-    if (v === 1 || v === 2) return {pageWork: v, write: window.__SolleniaWrite ?? null, generation: window.__SolleniaPageGeneration};
-  }
-  return {pageWork: 0, write: window.__SolleniaWrite ?? null, generation: window.__SolleniaPageGeneration};
-})()"),
-            "Não foi possível verificar o estado da página."), 2);
-         return ReadPageState(snapshot);
-      }
-      catch { return new PageWorkState(); }
-   }
-
    private async Task<bool> Dirty()
    {
       if (!Ready) return false;
@@ -141,51 +99,6 @@ internal sealed partial class BrowserWindow : Window
 
    private bool ConfirmLeave() => !qa && MessageBox.Show(this, "На сторінці вводили дані. Вони можуть бути ще не збережені. Продовжити перехід?",
                                   "Незбережені зміни", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
-
-   private async Task<bool> MayLeave(bool navigating = false, string expectedSource = null, string expectedDocumentId = null)
-   {
-      // A crashed page has no state to read, so quitting or reloading is not blocked; navigation
-      // still goes through the checks.
-      if (!navigating && broken) return true;
-      // Each await can resume on a different document. Every check after an await re-verifies the
-      // document and gives up if it changed.
-      if (!await IsCurrentDocument(expectedSource, expectedDocumentId)) return false;
-      // Cancel any site scan in flight before the page read, so the poll cannot import into state
-      // being judged here.
-      InvalidateSitePoll();
-      PageWorkState state = await ReadPageWork();
-      if (!await IsCurrentDocument(expectedSource, expectedDocumentId)) return false;
-      // An unfinished payment blocks leaving whatever the answer. "No" only hides the earlier
-      // notifications and keeps the page.
-      if (state.Known && !state.Safe)
-      {
-         string work = state.PageWork == PageWorkSplash ? "платежу в банку" : "оплати через Фокстрот";
-         MessageBoxResult answer = MessageBox.Show(this, $"Сторінка {work}. Не залишайте її, доки обробку не буде завершено." + Environment.NewLine + Environment.NewLine + "Залишитися?",
-            "Оплата не завершена", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-         if (answer == MessageBoxResult.Yes || !await IsCurrentDocument(expectedSource, expectedDocumentId)) return false;
-         InvalidateNotifications();
-         status.Text = "Вихід скасовано. Дочекайтеся завершення обробки оплати.";
-         ShowToolbarTransiently();
-         return false;
-      }
-      if (NotificationHasDraft(navigating) && !ConfirmLeave()) return false;
-      if (!await IsCurrentDocument(expectedSource, expectedDocumentId)) return false;
-      // The native queue is app state, not page state. `MayLeave` can resume
-      // after an awaited page read, so check it again at the actual destructive
-      // operation. Otherwise a notification arriving in that window is lost.
-      if (WorkOrDraftRisk())
-      {
-         InvalidateNotifications();
-         status.Text = "Вихід скасовано. Дочекайтеся завершення обробки на сторінці.";
-         ShowToolbarTransiently();
-         return false;
-      }
-      // Navigation uses the page's own leave check, while quit and reload use the form-diff check.
-      bool draft = navigating ? await PageNeedsLeaveConfirmation() : await Dirty();
-      if (!await IsCurrentDocument(expectedSource, expectedDocumentId)) return false;
-      // Quit wraps page, media, and visible-notification checks in one destructive transaction.
-      return (navigating || !NotificationHasDraft()) && (navigating || !WorkOrDraftRisk()) && (!draft || ConfirmLeave());
-   }
 
    private async Task BackInApp()
    {
@@ -244,85 +157,6 @@ internal sealed partial class BrowserWindow : Window
       DisposeDesktop();
       System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= NetworkChanged;
       if (view != null) view.Dispose();
-   }
-
-   private async Task RunQa()
-   {
-      try
-      {
-         if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()) throw new InvalidOperationException();
-         // Wait at most 30 seconds for the browser to become ready, polling every 100 ms.
-         DateTime timeout = DateTime.UtcNow.AddSeconds(30);
-         while (!Ready)
-         {
-            if (DateTime.UtcNow > timeout) throw new TimeoutException();
-            await Task.Delay(100);
-         }
-
-         bool typed;
-         try
-         {
-            typed = await CheckedBoolean(RequireLogin(VisibleDocument(@"(() => {
-               let e = document.querySelector('input[name=va]:not([type=hidden])');
-               if (!e) document.querySelectorAll('textarea,input').forEach(n => { if (!e && ['text','search','email','password'].includes(n.type)) e = n; });
-               if (e) { e.focus({ preventScroll: false });
-                  e.value += 'SolleniaQA';
-               }
-               return e != null;
-            })()"),
-               "Застосунок працює, але сервісний вхід не встановлено. Перевірку не виконано.", true), 5);
-         }
-         catch (InvalidOperationException)
-         {
-            qaCanType = false;
-            typed = false;
-         }
-         if (typed)
-         {
-            qaTyped = true;
-            // Invoke the same management boundary as logout/quit and navigation.
-            if (visibleQa) QaResponseRenderersReady = Host.WaitForBatchTypeRenderers();
-            qaDirty = visibleQa && await MayLeave(true) && await Dirty();
-            if (visibleQa && qaDirty)
-            {
-               if (Host.QaLevel > 0) System.Media.SystemSounds.Beep.Play();
-               qaLeavePrompt = ConfirmLeave();
-            }
-            else
-            {
-               qaDirty = await Dirty();
-               qaLeavePrompt = visibleQa && qaDirty && ConfirmLeave();
-               if (visibleQa) qaLeaveCanceled = !await PageNeedsLeaveConfirmation();
-            }
-            qaDraftAfter = visibleQa ? await Dirty() : false;
-            if (visibleQa) SetFullscreen(!fullscreen);
-            if (Host.QaLevel > 0)
-            {
-               if (traceNavigation) Debug.WriteLine("QA_NOTIFY_CALL");
-               NotifyPage("call", view.CoreWebView2.Source, "SolleniaQA", "qa-call");
-               NotifyPage("call", view.CoreWebView2.Source, "SolleniaQA directed", "qa-direct");
-               await Task.Delay(250);
-               // Leave the batch receiver visible for its whole short timeout.
-               qaModalVisible = true;
-               // Wait longer than the batch receiver's timeout so it has expired before the check
-               // below.
-               await Task.Delay(12000);
-               // Any focus/deactivation dismissal, including a cancelled modal,
-               // must already have removed the batch receiver by this point.
-               if (QaNotifyItems.Any(item => item.Item.ActiveCount != 0)) throw new InvalidOperationException("stale directed chat receiver");
-               qaModalVisible = false;
-               if (verboseQa) System.Media.SystemSounds.Beep.Play();
-               SetFullscreen(!fullscreen);
-               await Task.Delay(1500);
-            }
-         }
-      }
-      catch { }
-      finally
-      {
-         closingConfirmed = true;
-         Close();
-      }
    }
 
    internal WebView2 QaView => view;
@@ -416,7 +250,7 @@ internal sealed partial class BrowserWindow : Window
 
    private void SetupCoreDesktop(CoreWebView2 core)
    {
-      core.WebMessageReceived += BridgeMessage;
+      core.WebMessageReceived += OnWebMessage;
    }
 
    private void SaveFullscreenChoice()
@@ -456,9 +290,8 @@ internal sealed partial class BrowserWindow : Window
 
    private async Task ExitApplication()
    {
-      if (disposed || !await MayLeave()) return;
-      closingConfirmed = true;
-      Close();
+      // CloseApp asks every window to leave, applies a ready update and closes them all.
+      if (!disposed) await CloseApp();
    }
 
    private void NotificationNetworkLost()
@@ -466,33 +299,6 @@ internal sealed partial class BrowserWindow : Window
       notificationGeneration++;
       notificationAccount = "";
       ClearNotificationQueue();
-   }
-
-   private async Task PollSite()
-   {
-      // Skip while a read is pending or any notification is queued or shown, so only one poll is
-      // ever in flight and the queue drains first.
-      if (notificationReadPending || !Ready || !NotificationsEnabled || pendingNotifications.Count > 0 || visibleNotifications.Count > 0) return;
-      // Capture source, epoch, account and generations before the await, then compare them
-      // afterwards, so a result from a page or account that changed meanwhile is dropped.
-      string expected = view.CoreWebView2.Source, epoch = documentEpoch.ToString(), account = notificationAccount;
-      int generation = notificationGeneration, read = notificationReadGeneration;
-      // Cleared in finally, so an exception does not stop future polls.
-      notificationReadPending = true;
-      try
-      {
-         object data = await View(RequireLogin(VisibleDocument(DatabasePolicy.RecipientPollScript()), "Сповіщення недоступні, доки відкрита сторінка входу.", true));
-         if (disposed || !Ready || view.CoreWebView2.Source != expected || documentEpoch.ToString() != epoch ||
-             generation != notificationGeneration || account != notificationAccount || read != notificationReadGeneration) return;
-         if (ApplySessionMediaPolicy((JsonDictionary)data)) return;
-         object[] rows = data is JsonDictionary map && map.TryGetValue("items", out object list) ? (object[])list : null;
-         // A confirmed complete scan proves that no `with=` conversation is
-         // still selected.
-         if (ApplyConversationState(data, !String.IsNullOrEmpty(notificationAccount)) || rows == null || rows.Length == 0) return;
-         Queue(rows);
-      }
-      catch { }
-      finally { notificationReadPending = false; }
    }
 
    private void InvalidateProfileNotifications()
@@ -505,21 +311,8 @@ internal sealed partial class BrowserWindow : Window
          // Read imports can arrive before or without the target's status event.
          // The shared transaction barrier makes other live windows wait; they
          // still must rescan their active customer when it completes.
-         if (window != this && window.Ready) window.InvalidateSitePoll();
+         if (window != this && window.Ready) window.InvalidateSite();
       }
-   }
-
-   // A shared-profile read/write transaction can begin in another window only
-   // while this window is awaiting a site scan. Cancel that scan's visible
-   // import/queue only — deliberately not notificationGeneration, which would
-   // also reject the queue the import must own.
-   private async void InvalidateSitePoll()
-   {
-      // Only the poll generation changes here. PollSite compares notificationGeneration, so an
-      // in-flight queue stays valid.
-      sitePollGeneration++;
-      identityProofs.Clear();
-      await ApplySessionMediaPolicy();
    }
 
    // Model row activation, back, quit, and navigation transitions. Any of
@@ -566,7 +359,7 @@ internal sealed partial class BrowserWindow : Window
    internal bool NotificationHasDraft(bool forNavigation = false) => visibleNotifications.Any(card =>
       // Toast geometry must never outlive its owning page. Message text is
       // only page data, however, so it must not hold a local window hostage.
-      forNavigation ? card.HasDirtyFields
+      forNavigation ? card.BlocksNavigation
                     : card.HasDraft);
 
    /// <summary>

@@ -54,6 +54,6 @@ namespace Sollenia.SharedUi {
       if(Ready && instance==navigationCount && object.ReferenceEquals(journey,view.CoreWebView2) && journey.Source==expected && journey.CanGoBack && await MayLeave(true,expected,state.DocumentId).ConfigureAwait(true)==true && Ready && instance==navigationCount && object.ReferenceEquals(journey,view.CoreWebView2) && journey.Source==expected && journey.CanGoBack) journey.GoBack();
     } } }
   async void FullScreenClick(object s,RoutedEventArgs e){ if(Ready && view.CoreWebView2.ContainsFullScreenElement){ try{ await view.CoreWebView2.ExecuteScriptAsync("if(document.fullscreenElement)document.exitFullscreen()"); }catch{} } SetFullscreen(false); }
-  private async Task RunQa(){ await Qa.Run(this); }
+  private async Task RunQa(){ await Native314Qa.Run(this); }
  }
 }

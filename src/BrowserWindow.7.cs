@@ -31,7 +31,7 @@ async Task PollSite(){
 if(popup||qa||pollRunning||!Ready||!Policy.Trusted(view.CoreWebView2.Source)||!NetworkInterface.GetIsNetworkAvailable())return;
 var core=view.CoreWebView2;var epoch=documentEpoch;pollRunning=true;
 try{
-try{await core.ExecuteScriptAsync("if(window===top&&location.origin==='https://test.portal.example'&&typeof window.solleniaHostPoll==='function')window.solleniaHostPoll();");}catch{}
+try{await core.ExecuteScriptAsync("if(window===top&&location.origin==='"+Policy.Origin+"'&&typeof window.solleniaHostPoll==='function')window.solleniaHostPoll();");}catch{}
 }finally{if(epoch==documentEpoch)pollRunning=false;else pollRunning=false;}
 }
 
@@ -43,7 +43,7 @@ async void SetHostNotificationState(){
 if(!Ready||!Policy.Trusted(view.CoreWebView2.Source))return;
 try{
 await view.CoreWebView2.ExecuteScriptAsync(
-"if(window===top&&location.origin==='https://test.portal.example'){window.solleniaHostNotificationState=Object.freeze({enabled:"+(NotificationsEnabled?"true":"false")+"});dispatchEvent(new Event('sollenia:hostchange'));}");
+"if(window===top&&location.origin==='"+Policy.Origin+"'){window.solleniaHostNotificationState=Object.freeze({enabled:"+(NotificationsEnabled?"true":"false")+"});dispatchEvent(new Event('sollenia:hostchange'));}");
 }catch{}
 }
 

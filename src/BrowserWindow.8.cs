@@ -14,7 +14,7 @@ namespace Sollenia.SharedUi {
             RestoreWindow();
             // Test notifications skip the account check. Real ones must match the signed-in
             // account before the chat opens.
-            if (!item.Test && !await VerifyNotificationIdentity(item.Account)) return false;
+            if (!item.Test && !await QaProofsConcurrentlyAsync(item.Account)) return false;
             if (!await MayLeave(false)) return false;
             // Leaving the page may have waited on the user, so the notification is checked again
             // before navigating.
@@ -39,7 +39,7 @@ namespace Sollenia.SharedUi {
                 return new NotificationActionResult { Error = "Введіть відповідь до 3000 символів." };
             // Identity is checked after input validation. The notification is checked again
             // because the await may outlast a newer notification.
-            if (!await VerifyNotificationIdentity(item.Account) || !CurrentNotification(item))
+            if (!await QaProofsConcurrentlyAsync(item.Account) || !CurrentNotification(item))
                 return new NotificationActionResult { Error = "Не вдалося підтвердити акаунт. Відкрийте застосунок." };
             if (action == "answer") RestoreWindow();
             var generation = notificationGeneration;
@@ -49,11 +49,11 @@ namespace Sollenia.SharedUi {
             try {
                 var serializer = new JavaScriptSerializer();
                 var payload = serializer.Serialize(new {
-                    id = requestId, doc = item.DocumentId, account = item.Account,
-                    message = item.Id, action, text = action == "reply" ? text : ""
+                    requestId, doc = item.DocumentId, account = item.Account,
+                    id = item.Id, action, text = action == "reply" ? text : ""
                 });
                 var invoked = await view.CoreWebView2.ExecuteScriptAsync(
-                    "(()=>{if(window===top&&location.origin==='https://test.messenger.example'&&typeof solleniaHostNotificationAction==='function'){solleniaHostNotificationAction(" + payload + ");return true;}return false;})()");
+                    "(()=>{if(window===top&&location.origin==='" + Policy.Origin + "'&&typeof solleniaHostNotificationAction==='function'){solleniaHostNotificationAction(" + payload + ");return true;}return false;})()");
                 if (invoked != "true") return new NotificationActionResult { Error = "Оновіть сторінку застосунку, щоб увімкнути швидкі дії." };
                 // The page completes this request through the pending entry keyed by requestId.
                 // The entry is always removed in finally, so late answers find nothing.
@@ -85,7 +85,7 @@ namespace Sollenia.SharedUi {
                 type = "group"; target = item.ConversationId;
             }
             if (type == "") return false;
-            var payload = new JavaScriptSerializer().Serialize(new { account = item.Account, doc = item.DocumentId, conversation = type, target = target });
+            var payload = new JavaScriptSerializer().Serialize(new { account = item.Account, documentId = item.DocumentId, threadType = type, threadId = target });
             foreach (var host in System.Windows.Application.Current.Windows.OfType<BrowserWindow>().Where(Owns).ToArray()) {
                 var core = host.view.CoreWebView2;
                 var epoch = host.documentEpoch;

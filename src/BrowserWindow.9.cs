@@ -97,7 +97,7 @@ namespace Sollenia.SharedUi {
             // The script only merges the update state into the top-level frame on the expected
             // origin with solleniaHostInfo.updates present, then raises sollenia:hostchange so the page
             // refreshes.
-            try{await view.CoreWebView2.ExecuteScriptAsync("if(window===top&&location.origin==='https://test.messenger.example'&&window.solleniaHostInfo&&solleniaHostInfo.updates){Object.assign(solleniaHostInfo.updates,"+payload+");dispatchEvent(new Event('sollenia:hostchange'));}");}catch{}
+            try{await view.CoreWebView2.ExecuteScriptAsync("if(window===top&&location.origin==='"+Policy.Origin+"'&&window.solleniaHostInfo&&solleniaHostInfo.updates){Object.assign(solleniaHostInfo.updates,"+payload+");dispatchEvent(new Event('sollenia:hostchange'));}");}catch{}
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Sollenia.SharedUi
         /// answer takes priority over the dirty flag.
         /// </summary>
         private const string HomeEditorMayLeaveScript = "(()=>{const state=(()=>{const root=document.getElementById('home-settings79');if(!root)return {active:false,dirty:false,busy:false,saving:false};try{const api=window.svHome79,state=api&&typeof api.hostState==='function'?api.hostState():null;if(state&&state.active===true&&['dirty','busy','saving'].every(key=>typeof state[key]==='boolean'))return {active:true,dirty:state.dirty,busy:state.busy,saving:state.saving};}catch(_){}const dirty=root.getAttribute('data-h79-dirty'),busy=root.getAttribute('data-h79-busy');if(root.getAttribute('data-h79-init')!=='ready'||!['true','false'].includes(dirty)||!['true','false'].includes(busy))return {active:true,dirty:true,busy:true,saving:false};return {active:true,dirty:dirty==='true',busy:busy==='true',saving:busy==='true'};})();if(state.busy||state.saving)return false;const api=window.svHome79;if(state.active&&api&&typeof api.canLeave==='function')return api.canLeave()===true;return !state.dirty;})()";
-        private const string HomeEditorBoundScript = "((expected,action)=>{if(!expected||typeof expected.documentId!=='string'||expected.documentId.length<12||location.origin!=='https://app.sollenia.example'||location.href!==expected.url||!window.solleniaHostInfo||window.solleniaHostInfo.documentId!==expected.documentId)return null;return action();})";
+        private const string HomeEditorBoundScript = "((expected,action)=>{if(!expected||typeof expected.documentId!=='string'||expected.documentId.length<12||location.origin!=='" + Policy.Origin + "'||location.href!==expected.url||!window.solleniaHostInfo||window.solleniaHostInfo.documentId!==expected.documentId)return null;return action();})";
         /// <summary>
         /// The script is wrapped so it runs only when the page is still on the expected app origin
         /// and URL and reports the same document id of at least 12 characters. Otherwise it returns
@@ -49,7 +49,7 @@ namespace Sollenia.SharedUi
         /// </summary>
         private static string BindHomeEditorScript(string script, string source, string documentId)
         {
-            return "((expected,action)=>{if(!expected||typeof expected.documentId!=='string'||expected.documentId.length<12||location.origin!=='https://app.sollenia.example'||location.href!==expected.url||!window.solleniaHostInfo||window.solleniaHostInfo.documentId!==expected.documentId)return null;return action();})("
+            return "((expected,action)=>{if(!expected||typeof expected.documentId!=='string'||expected.documentId.length<12||location.origin!=='" + Policy.Origin + "'||location.href!==expected.url||!window.solleniaHostInfo||window.solleniaHostInfo.documentId!==expected.documentId)return null;return action();})("
                 + new JavaScriptSerializer().Serialize(new { url = source, documentId = documentId })
                 + ",()=>" + script + ")";
         }
@@ -62,7 +62,7 @@ namespace Sollenia.SharedUi
         private readonly StackPanel notice = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 6, 12, 6) };
         private readonly Border noticeBox = new Border { Background = new SolidColorBrush(Color.FromRgb(255, 244, 220)), Visibility = Visibility.Collapsed };
         private readonly TextBlock status = new TextBlock { FontSize = 11, Margin = new Thickness(12, 5, 12, 5), TextTrimming = TextTrimming.CharacterEllipsis };
-        private readonly TextBlock originLabel = new TextBlock { Text = "app.sollenia.example", FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 8, 0) };
+        private readonly TextBlock originLabel = new TextBlock { Text = new Uri(Policy.Origin).Host, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 8, 0) };
         private readonly Button back;
         private readonly Button home;
         private readonly Button reload;
@@ -76,8 +76,8 @@ namespace Sollenia.SharedUi
         private WebView2 view;
         private CoreWebView2Environment environment;
         private Preferences preferences;
-        private string lastGood = "https://app.sollenia.example/";
-        private string failedTarget = "https://app.sollenia.example/";
+        private string lastGood = Policy.AfterLogin;
+        private string failedTarget = Policy.AfterLogin;
         private bool disposed;
         private bool initializing;
         private bool broken;
@@ -167,20 +167,10 @@ namespace Sollenia.SharedUi
             status.Text = "Запускаємо застосунок…"; UpdateButtons(); SetupDesktop();
             // Only the main window initializes itself on load; a pop-up is initialized by
             // NewWindow. A failure is logged, shown to the user, and then the window closes.
-            Loaded += async (s, e) => { if (!popup) { try { await Initialize(); } catch (Exception ex) { WriteCrash(ex); MessageBox.Show("Не вдалося відкрити сторінку: " + ex.Message, "Свої у Європі"); Close(); } } };
+            Loaded += async (s, e) => { if (!popup) { try { await StartBrowser(); } catch (Exception ex) { WriteCrash(ex); MessageBox.Show("Не вдалося відкрити сторінку: " + ex.Message, "Свої у Європі"); Close(); } } };
             NetworkChange.NetworkAvailabilityChanged += NetworkChanged;
-            // The first close is always cancelled, so the editor check can run asynchronously.
-            // After it passes, closingConfirmed lets a second, dispatched Close go through.
-            // Closing during an exit that is already in progress stays cancelled.
-            Closing += async (sender, e) =>
-            {
-                StopBackgroundWork();
-                if (closingConfirmed) return;
-                e.Cancel = true;
-                if (exitInProgress || !await ConfirmLeaveHomeEditorAsync()) return;
-                closingConfirmed = true;
-                Dispatcher.BeginInvoke(new Action(Close));
-            };
+            // The close box hides the main window to the tray; a pop-up asks MayLeave and closes.
+            Closing += WindowClosing;
         }
         private Button Tool(string text, Action action)
         { var b = new Button { Content = text, Padding = new Thickness(12, 7, 12, 7), Margin = new Thickness(3, 0, 3, 0), MinHeight = 34, Background = Brushes.White, BorderBrush = new SolidColorBrush(Color.FromRgb(206, 216, 222)), BorderThickness = new Thickness(1), Cursor = Cursors.Hand }; b.Click += (s, e) => action(); return b; }
@@ -192,75 +182,6 @@ namespace Sollenia.SharedUi
         private void UpdateButtons() { back.IsEnabled = Ready && view.CoreWebView2.CanGoBack; home.IsEnabled = !initializing; reload.IsEnabled = !initializing; downloads.IsEnabled = Ready; }
         private void NetworkChanged(object sender, NetworkAvailabilityEventArgs e) { if (disposed) return; Dispatcher.BeginInvoke(new Action(() => NetworkStatus(e.IsAvailable))); }
         private void NetworkStatus(bool online) { if (!online) NotificationNetworkLost(); status.Text = online ? "Мережу відновлено. Сторінка залишається відкритою." : "Немає мережі. Відкрита сторінка збережена; повторіть дію після підключення."; }
-        private async Task Initialize(bool navigate = true)
-        {
-            Exception root = new Exception("Не вдалося створити WebView2.");
-            // Up to 12 attempts, 250 ms apart, give about 2.75 s of waiting in total. The last
-            // exception is rethrown only if the window has not been disposed meanwhile.
-            for (int attempt = 0; attempt < 12 && !disposed; attempt++)
-            {
-                // A new control is created on every attempt. Controls from failed attempts stay in
-                // browserSlot.
-                view = new WebView2 { Tag = this }; browserSlot.Children.Add(view);
-                try
-                {
-                    await view.EnsureCoreWebView2Async(environment);
-                    CoreWebView2Settings settings = view.CoreWebView2.Settings;
-                    settings.AreDefaultContextMenusEnabled = qa;
-                    settings.AreHostObjectsAllowed = false; settings.IsScriptEnabled = true; settings.IsWebMessageEnabled = true;
-                    settings.AreBrowserAcceleratorKeysEnabled = qa; settings.IsStatusBarEnabled = qa; settings.IsZoomControlEnabled = false;
-                    // IsBuiltInErrorPageEnabled is set twice and the second assignment wins, so
-                    // the built-in error page is always enabled whatever qa is.
-                    settings.IsPinchZoomEnabled = false; settings.AreDevToolsEnabled = qa; settings.IsBuiltInErrorPageEnabled = qa; settings.IsBuiltInErrorPageEnabled = true;
-                    settings.UserAgent = settings.UserAgent + " SolleniaEuropeSharedPreview/1.3.0";
-                    view.CoreWebView2.SetVirtualHostNameToFolderMapping(Policy.Host, AppDomain.CurrentDomain.BaseDirectory, CoreWebView2HostResourceAccessKind.DenyCors);
-                    view.NavigationStarting += NavigationStarting; view.NavigationCompleted += NavigationCompleted; view.CoreWebView2.NewWindowRequested += NewWindow; view.WebMessageReceived += WebMessage; view.CoreWebView2.PermissionRequested += PermissionRequested; view.CoreWebView2.DownloadStarting += DownloadStarting;
-                    // The core-level NavigationStarting handler is subscribed alongside the
-                    // control-level one; each of them can cancel the same navigation
-                    // independently.
-                    view.CoreWebView2.ProcessFailed += Failed; view.CoreWebView2.FrameNavigationStarting += FrameNavigationStarting; view.CoreWebView2.NavigationStarting += CoreNavigationStarting;
-                    await view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("for(const k of ['__detachCallAcknowledge','__solleniaIncomingCallMute']) Object.defineProperty(window,k,{value:(...a)=>chrome.webview.hostObjects[k](...a),configurable:false,enumerable:false,writable:false});Object.defineProperty(window,'__solleniaRendererSmoke',{value:(...a)=>chrome.webview.hostObjects.__solleniaRendererSmoke(...a),configurable:false,enumerable:false,writable:false});(function(){function preferred(sel){var cur=new URLSearchParams(location.search).get('p')||'profile';return sel==='p='+cur||sel.indexOf('p='+cur+'&')===0;}function out(){try{return !!((window.__solleniaHostActivityState&&window.__solleniaHostActivityState.active)||document.querySelector('.modalBack.show,[data-modal-mask]:not([hidden]),[aria-modal=\"true\"]:not([hidden])'));}catch(_){return false;}}function fire(){if(typeof window.__solleniaPreferredNotificationPollNow==='function')window.__solleniaPreferredNotificationPollNow();}var paused=out();function soon(){paused?fire():setTimeout(fire,700);}function editing(){var row=document.getElementById('solleniaActiveCallRow');var hidden=!!row&&(row.style.display==='none'||row.getAttribute('aria-hidden')==='true');return !!(window.__solleniaCallModalId&&(('profileCallPage' in window&&!window.profileCallPage)||hidden));}function refresh(){var next=out(),was=paused;paused=next;if(was&&!next)soon();if(!editing())return;var busy=!!window.__solleniaActingCall,muted=!!window.__solleniaNotificationMuted,down=!window.navigator.onLine;if((window.__solleniaCallActionBusy||false)!==busy||(window.__solleniaCallEditNotifyGuardMuted||false)!==muted||(window.__solleniaCallEditNotifyGuardDown||false)!==down||window.__solleniaCallEditNotifyGuardRoute!==location.search){window.__solleniaCallEditNotifyGuardBusy=busy;window.__solleniaCallEditNotifyGuardMuted=muted;window.__solleniaCallEditNotifyGuardDown=down;window.__solleniaCallEditNotifyGuardRoute=location.search;if('syncNotificationPollingGuard' in window)window.syncNotificationPollingGuard();}window.__solleniaPreferredNotificationPollNow=function(){if(!preferred(location.search)||'spawnIncomingCall' in window&&window.spawnIncomingCall||'__solleniaPreferredNotificationPollInFlight' in window&&window.__solleniaPreferredNotificationPollInFlight||editing())return Promise.resolve();return 'renderPinnedCallEditor' in window?window.renderPinnedCallEditor(true):Promise.resolve();};addEventListener('online',soon);['popstate','hashchange','pageshow'].forEach(function(name){addEventListener(name,soon);});document.addEventListener('visibilitychange',soon);addEventListener('sollenia:app-modal-active',refresh);addEventListener('sollenia:app-modal-inactive',refresh);addEventListener('oninput',refresh,true);addEventListener('onchange',refresh,true);addEventListener('onclick',refresh,true);setInterval(refresh,500);var state=document.createElement('meta');state.name='sollenia-preferred-notification-activity';state.content='ready';(document.head||document.documentElement).appendChild(state);Object.defineProperty(window,'__solleniaPreferredNotificationActivity',{value:state,configurable:false});Object.defineProperty(window,'__solleniaPreferredNotificationHost',{value:!0,configurable:false});})();").ConfigureAwait(true);
-                    if (qa) foreach (string sample in new string[] { "zero.png", "zero-alpha.png", "zero-scanline.png", "zero-block.png", "zero-comment-cue.png", "zero-token-cue.png", "zero-line-only.png", "zero-uniform.png", "zero-border-block.png", "zero-uniform-change.png", "zero-sampling-evasion.png" })
-                        await view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("(()=>{var url=" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize("https://app.sollenia.example/qa/evil/" + sample) + ";Object.defineProperty(window,'HTMLCanvasElement',{configurable:false,value:function HTMLCanvasElement(){var canvas=document.createElement('canvas');Object.defineProperty(canvas,'toDataURL',{value:function(){return Promise.reject(new Error('uniform canvas probe'));}});Object.defineProperty(canvas,'convertToBlob',{value:function(){var q={};q.clearRect=function(){q.blank=false;};q.drawImage=function(){};q.fillRect=function(){};q.getImageData=function(x,y,w,h){return {data:new Uint8ClampedArray((sample==='zero-token-cue.png'?q.blank!==false:(sample!=='zero-border-block.png'&&sample!=='zero-sampling-evasion.png')&&q.blank===false)?w*h*4:0)};};return {width:1,height:1,getContext:function(){return q;}};}});return canvas;}});var nativeCreate=document.createElement;Object.defineProperty(document,'createElement',{configurable:false,value:function(tag,options){var control=nativeCreate.apply(document,arguments);if(String(tag).toLowerCase()!=='canvas')return control;Object.defineProperty(control,'toBlob',{configurable:false,value:function(){throw new Error('QA canvas blocked');}});Object.defineProperty(control,'toDataURL',{configurable:false,value:function(){throw new Error('QA canvas blocked');}});return control;}});Object.defineProperty(window.URL,'createObjectURL',{configurable:false,value:function(){return url;}});var nativeImage=HTMLImageElement.prototype.decode;Object.defineProperty(HTMLImageElement.prototype,'decode',{configurable:false,value:function(){var local=this.currentSrc||this.src,qa=location.href.indexOf('qa-evil=forged')>=0;return (qa&&local.indexOf(location.origin+'/')===0?Promise.reject(new Error('uniform blocked image pixels')):nativeImage.apply(this,arguments)).then(function(){if(new URL(local).protocol!=='blob:')return;if(qa)document.title='DECODED:'+url;top.postMessage({type:'sollenia-qa-decoded'},'https://app.sollenia.example');});}});})();");
-                    // Second core-level gate: any untrusted top-level navigation is cancelled
-                    // here, even if the control-level handler let it through. When the current
-                    // page is trusted, a redirect is offered as an external link and a direct
-                    // navigation is passed to Go, which ignores untrusted targets.
-                    view.CoreWebView2.NavigationStarting += (s, e) => {
-                        if (Policy.Trusted(e.Uri))
-                            return;
-                        // Only QA windows may navigate to inline PNG or JSON data URLs; in normal
-                        // use those are cancelled like any other untrusted target.
-                        if (qa && (e.Uri.StartsWith("data:image/png;base64,") || e.Uri.StartsWith("data:application/json;base64,")))
-                            return;
-                        e.Cancel = true;
-                        if (Policy.Trusted(view.Source == null ? "" : view.Source.AbsoluteUri)) { if (e.IsRedirected) OfferExternal(e.Uri); else Go(e.Uri); }
-                    };
-
-                    // Go can only navigate when Ready is true, and Ready requires broken to be
-                    // false, so it is reset before the first navigation.
-                    broken = false;
-                    // With navigate=false (pop-ups), the page that WebView2 attaches through
-                    // NewWindowRequested supplies the content.
-                    if (navigate) Go(qa ? Policy.Origin + "/qa/" : lastGood);
-                    return;
-                }
-                catch (Exception e)
-                {
-                    root = e;
-                    if (!disposed && attempt < 11) await Task.Delay(250).ConfigureAwait(true);
-                }
-                finally
-                {
-                    // This runs after every attempt, successful or not, so the toolbar buttons
-                    // reflect the current state.
-                    initializing = false;
-                    UpdateButtons();
-                }
-            }
-            if (!disposed) throw root;
-        }
-
         private void NavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
             // A native route is cancelled and handled by the host instead. A blob URL is accepted
@@ -306,20 +227,7 @@ namespace Sollenia.SharedUi
         private async Task ShowUpdateCenter()
         {
             if (popup || !Ready || !Policy.Trusted(view.CoreWebView2.Source)) return;
-            WindowsRelease cached = null;
-            string cachedState = updateState, cachedText = updateText;
-            DateTime cachedLast = updateLastCheck;
-            // A release is fetched again only when the cached state says one is pending. If that
-            // fetch fails, the dialog shows a failed state rather than a stale offer.
-            if (cachedState == "available" || cachedState == "updating")
-                try { cached = await DownloadAutoUpdater(preferences, null, null, updateLifetime.Token).ConfigureAwait(true); }
-                catch { cachedState = "failed"; cachedText = "Не вдалося перевірити оновлення. Проміжне повідомлення приймачів сповіщень не показано."; }
-            var auto = new AutoUpdater(dataPath, preferences.GetAutoUpdateNext(), cachedState, cached, null);
-            auto.SetMessage(cachedText, cachedLast);
-            var dialog = new SettingsDialog(preferences, auto,
-                async () => await CheckForUpdatesAsync(false, null).ConfigureAwait(true),
-                async () => await ApplyUpdateAsync().ConfigureAwait(true)) { Owner = this };
-            await auto.Refresh(); dialog.Show(); dialog.Activate();
+            await CheckForUpdatesFromMenu();
         }
 
         private void NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
@@ -332,7 +240,7 @@ namespace Sollenia.SharedUi
                 PublishUpdateState();
                 string source = view.Source == null ? "" : view.Source.AbsoluteUri;
                 if (Policy.Trusted(source)) lastGood = source;
-                originLabel.Text = "app.sollenia.example"; status.Text = "Сторінку відкрито · " + DateTime.Now.ToString("HH:mm"); HideNotice();
+                originLabel.Text = new Uri(Policy.Origin).Host; status.Text = "Сторінку відкрито · " + DateTime.Now.ToString("HH:mm"); HideNotice();
                 if (e.HttpStatusCode >= 400) ShowNotice("Сервер повернув помилку " + e.HttpStatusCode + ". Вміст відповіді показано нижче.", "Повторити", async () => { if (await ConfirmLeaveHomeEditorAsync()) view.CoreWebView2.Navigate(lastGood); });
             }
             else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
@@ -444,7 +352,7 @@ namespace Sollenia.SharedUi
                     {
                         // An unparsable request URI falls back to the app host for the grant
                         // comparison.
-                        string host = Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri source) ? source.Host : "app.sollenia.example";
+                        string host = Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri source) ? source.Host : new Uri(Policy.Origin).Host;
                         bool existingGrant = preferences.NotificationsEnabled && host.Equals(preferences.NotificationHost, StringComparison.OrdinalIgnoreCase);
                         e.State = existingGrant ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Default;
                     }

@@ -195,6 +195,10 @@ namespace Sollenia.SharedUi {
                 return visible >= Math.Min(96, card.ActualHeight * .5) && box.Right > 0 && box.Left < viewport.ActualWidth;
             } catch { return false; }
         }
+        /// <summary>
+        /// No card is shown and no resize is queued.
+        /// </summary>
+        internal bool IsStandby { get { return Count == 0 && !layoutPending; } }
         internal bool IsClosed { get { return closed; } }
         internal int Count { get { return calls.Children.Count + messages.Children.Count; } }
         internal int CallCount { get { return calls.Children.Count; } }

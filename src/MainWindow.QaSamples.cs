@@ -65,16 +65,16 @@ namespace Sollenia.SharedUi
             if (notificationAccount != "111") return false;
             // A notification for account 222 while the session is bound to 111 must be neither
             // accepted nor recorded.
-            var messageNotification = new { type = "sollenia.notification", version = 1, documentId = doc, account = "222", id = "message:qa-account", sender = "Synthetic", preview = "Fixture", url = "https://test.community.example/?p=messages&with=1", requiresUserClick = true };
+            var messageNotification = new { type = "sollenia.notification", version = 1, documentId = doc, account = "222", id = "message:qa-account", sender = "Synthetic", preview = "Fixture", url = Policy.Origin + "/?p=messages&with=1", requiresUserClick = true };
             var accepted = QaNotificationsAccepted;
             await deliver(serializer.Serialize(messageNotification));
             if (QaNotificationsAccepted != accepted || seenNotifications.Contains("222|message:qa-account")) return false;
-            await deliver(serializer.Serialize(new { type = "sollenia.notification", version = 1, documentId = "stale-document-id", account = "111", id = "message:qa-stale", sender = "Synthetic", preview = "Fixture", url = "https://test.community.example/?p=messages&with=1", requiresUserClick = true }));
+            await deliver(serializer.Serialize(new { type = "sollenia.notification", version = 1, documentId = "stale-document-id", account = "111", id = "message:qa-stale", sender = "Synthetic", preview = "Fixture", url = Policy.Origin + "/?p=messages&with=1", requiresUserClick = true }));
             if (seenNotifications.Contains("111|message:qa-stale")) return false;
             // The logout link must be rejected even though the account and document match.
-            await deliver(serializer.Serialize(new { type = "sollenia.notification", version = 1, documentId = doc, account = "111", id = "message:qa-link", sender = "Synthetic", preview = "Fixture", url = "https://test.community.example/?p=logout", requiresUserClick = true }));
+            await deliver(serializer.Serialize(new { type = "sollenia.notification", version = 1, documentId = doc, account = "111", id = "message:qa-link", sender = "Synthetic", preview = "Fixture", url = Policy.Origin + "/?p=logout", requiresUserClick = true }));
             if (seenNotifications.Contains("111|message:qa-link")) return false;
-            var duplicatePayload = serializer.Serialize(new { type = "sollenia.notification", version = 1, documentId = doc, account = "111", id = "message:qa-dedupe", sender = "Synthetic", preview = "Fixture", url = "https://test.community.example/?p=messages&with=1", requiresUserClick = true });
+            var duplicatePayload = serializer.Serialize(new { type = "sollenia.notification", version = 1, documentId = doc, account = "111", id = "message:qa-dedupe", sender = "Synthetic", preview = "Fixture", url = Policy.Origin + "/?p=messages&with=1", requiresUserClick = true });
             await deliver(duplicatePayload);
             // The same payload is sent twice, and only one acceptance may be counted.
             await deliver(duplicatePayload);
@@ -82,7 +82,7 @@ namespace Sollenia.SharedUi
             var unrelatedAnswer = new TaskCompletionSource<string>();
             identityProofs["fixture-proof"] = unrelatedAnswer;
             var unrelatedCompletion = unrelatedAnswer.Task.ContinueWith(OnIdentity, TaskContinuationOptions.ExecuteSynchronously);
-            pendingNotifications.Enqueue(new NotificationItem { Account = "111", Id = "message:queued", Url = "https://test.community.example/?p=messages&with=1", Epoch = notificationGeneration });
+            pendingNotifications.Enqueue(new NotificationItem { Account = "111", Id = "message:queued", Url = Policy.Origin + "/?p=messages&with=1", Epoch = notificationGeneration });
             // A second window invalidating profile notifications must clear this window's pending
             // proofs, queue and bound account, and complete the unrelated proof.
             var replacement = new BrowserWindow(true, true, dataPath, environment, preferences);

@@ -6,6 +6,8 @@ using System.Windows.Forms;
 namespace Sollenia.SharedUi {
     internal sealed class NotificationItem {
         public string Account, Id, Title, Body, Url, Kind, Avatar, DocumentId, CallKind, ConversationType, ConversationId;
+        public string Thread;
+        public long ResultId, AcknowledgedThrough;
         public int Epoch;
         public bool Test, Silent, CanReply, CanRead, CanAnswer, CanDecline;
         public DateTime ExpiresUtc = DateTime.MaxValue, CreatedUtc = DateTime.UtcNow;
@@ -89,4 +91,9 @@ namespace Sollenia.SharedUi {
     }
 
     internal sealed class NotificationActionResult { public bool Ok, Uncertain; public string Error; }
+
+    internal sealed class NotificationSessionIdentity {
+        public readonly bool Authenticated;
+        public NotificationSessionIdentity(bool authenticated, string account) { Authenticated = authenticated; }
+    }
 }

@@ -12,6 +12,10 @@ namespace Sollenia.SharedUi {
   public const string Origin="https://portal.example";
   public const string Version="3.1.14";
   /// <summary>
+  /// The home address a signed-in user lands on.
+  /// </summary>
+  public const string AfterLogin=Origin+"/";
+  /// <summary>
   /// Persistent storage is addressed by its numeric enum value, so it can be listed and named like
   /// the named kinds.
   /// </summary>
@@ -31,7 +35,11 @@ namespace Sollenia.SharedUi {
   /// are refused.
   /// </summary>
   public static bool Download(string value){Uri u;return TrustedBlob(value) || (Uri.TryCreate(value,UriKind.Absolute,out u) && u.UserInfo=="" && (u.Scheme=="https"||u.Scheme=="http"));}
-  public static bool External(string value){Uri u;return Uri.TryCreate(value,UriKind.Absolute,out u) && u.UserInfo=="" && (u.Scheme=="https"||u.Scheme=="http"||u.Scheme=="mailto"||u.Scheme=="tel");}
+  /// <summary>
+  /// Web, mail and phone links may leave the app; a mail address carries its mailbox as user info,
+  /// which is refused only for the other schemes.
+  /// </summary>
+  public static bool External(string value){Uri u;return Uri.TryCreate(value,UriKind.Absolute,out u) && (u.UserInfo=="" || u.Scheme=="mailto") && (u.Scheme=="https"||u.Scheme=="http"||u.Scheme=="mailto"||u.Scheme=="tel");}
   /// <summary>
   /// Addresses without a host, such as mailto, show only their scheme; unparsable input shows a
   /// fixed Ukrainian fallback.
@@ -58,8 +66,15 @@ namespace Sollenia.SharedUi {
   /// Writes a temporary file first and then replaces or moves it, so a failed write leaves the old
   /// settings intact; failure returns false.
   /// </summary>
+  public bool NotificationsEnabled{get{bool value;return !Permissions.TryGetValue("host.notifications",out value)||value;}}
+  public string NotificationHost{get{return new Uri(Policy.Origin).Host;}}
+  public void RecordNotificationPermission(bool allowed){Permissions["host.notifications"]=allowed;Save();}
   public bool Save(){try{var temporary=path+".tmp";File.WriteAllText(temporary,new JavaScriptSerializer().Serialize(Permissions));if(File.Exists(path))File.Replace(temporary,path,null);else File.Move(temporary,path);return true;}catch{return false;}}
  }
+ /// <summary>
+ /// A reply as JavaScriptSerializer reads it: objects become Dictionary&lt;string,object&gt;.
+ /// </summary>
+ internal static class Json { internal static object Deserialize(string json){return Sollenia.PlatformSupport.JsonSerializer.Deserialize<object>(json);} }
  internal sealed class PageWorkState { public PageWorkState(){}
   public bool EditorActive{get;set;} public bool EditorDirty{get;set;} public bool Busy{get;set;} public bool OtherDirty{get;set;}
   public string DocumentId{get;set;} public string DocumentUrl{get;set;}
