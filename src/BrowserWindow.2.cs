@@ -186,7 +186,7 @@ internal sealed partial class BrowserWindow : Window
    /// <summary>
    /// A missing preference counts as enabled; only an explicit false turns notifications off.
    /// </summary>
-   internal bool NotificationsEnabled => !preferences.Permissions.TryGetValue("host.notifications", out bool value) || value;
+   internal bool NotificationsEnabled => preferences.NotificationsEnabled;
    private bool NotificationPreviews => !preferences.Permissions.TryGetValue("host.notificationPreviews", out bool value) || value;
 
    private System.Drawing.Icon DesktopIcon()

@@ -66,6 +66,9 @@ namespace Sollenia.SharedUi {
   /// Writes a temporary file first and then replaces or moves it, so a failed write leaves the old
   /// settings intact; failure returns false.
   /// </summary>
+  /// <summary>
+  /// A missing preference counts as enabled; only an explicit false turns notifications off.
+  /// </summary>
   public bool NotificationsEnabled{get{bool value;return !Permissions.TryGetValue("host.notifications",out value)||value;}}
   public string NotificationHost{get{return new Uri(Policy.Origin).Host;}}
   public void RecordNotificationPermission(bool allowed){Permissions["host.notifications"]=allowed;Save();}

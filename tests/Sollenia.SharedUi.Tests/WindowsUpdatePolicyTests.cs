@@ -11,8 +11,10 @@ public class WindowsUpdatePolicyTests : IDisposable
 
     public void Dispose() { File.Delete(package); }
 
-    private static string Manifest(string version = "3.1.15", string code = "325", string size = "2048", string sha = Digest, string url = null, string platform = "windows")
+    private static string Manifest(string version = "3.1.15", string code = "325", string size = null, string sha = null, string url = null, string platform = "windows")
     {
+        size = size ?? "2048";
+        sha = sha ?? Digest;
         url = url ?? "https://updates.example/downloads/apps/Sollenia-Windows-" + version + "-Setup-x64.exe";
         return "{\"platform\":\"" + platform + "\",\"version\":\"" + version + "\",\"versionCode\":" + code + ",\"size\":" + size + ",\"sha256\":\"" + sha + "\",\"url\":\"" + url + "\"}";
     }
@@ -30,19 +32,18 @@ public class WindowsUpdatePolicyTests : IDisposable
     }
 
     [Theory]
-    [InlineData("3.1.13", "323", null, null, "downgrade_or_version_mismatch")]
-    [InlineData("3.1.15", "324", null, null, "downgrade_or_version_mismatch")]
-    [InlineData("3.1.14", "325", null, null, "downgrade_or_version_mismatch")]
-    [InlineData("03.1.15", "325", null, null, "version")]
-    [InlineData("3.1.15", "\"325\"", null, null, "versionCode")]
-    [InlineData("3.1.15", "325", "1023", null, "size_or_code")]
-    [InlineData("3.1.15", "325", "134217729", null, "size_or_code")]
-    [InlineData("3.1.15", "325", null, "abcdef", "digest")]
-    [InlineData("3.1.15", "325", null, "http://updates.example/downloads/apps/Sollenia-Windows-3.1.15-Setup-x64.exe", "package_url")]
-    public void ARefusedManifestNamesItsFault(string version, string code, string size, string shaOrUrl, string fault)
+    [InlineData("3.1.13", "323", null, null, null, "downgrade_or_version_mismatch")]
+    [InlineData("3.1.15", "324", null, null, null, "downgrade_or_version_mismatch")]
+    [InlineData("3.1.14", "325", null, null, null, "downgrade_or_version_mismatch")]
+    [InlineData("03.1.15", "325", null, null, null, "version")]
+    [InlineData("3.1.15", "\"325\"", null, null, null, "versionCode")]
+    [InlineData("3.1.15", "325", "1023", null, null, "size_or_code")]
+    [InlineData("3.1.15", "325", "134217729", null, null, "size_or_code")]
+    [InlineData("3.1.15", "325", null, "abcdef", null, "digest")]
+    [InlineData("3.1.15", "325", null, null, "http://updates.example/downloads/apps/Sollenia-Windows-3.1.15-Setup-x64.exe", "package_url")]
+    public void ARefusedManifestNamesItsFault(string version, string code, string size, string sha, string url, string fault)
     {
-        string json = fault == "digest" ? Manifest(version, code, size ?? "2048", shaOrUrl)
-            : Manifest(version, code, size ?? "2048", Digest, shaOrUrl);
+        string json = Manifest(version, code, size, sha, url);
         var error = Assert.Throws<InvalidDataException>(() => WindowsUpdatePolicy.Parse(json, Policy.Version, WindowsUpdatePolicy.CurrentCode));
         Assert.Equal(fault, error.Message);
     }
