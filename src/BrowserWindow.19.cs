@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -59,7 +58,7 @@ namespace Sollenia.SharedUi
         /// <summary>
         /// A JavaScript literal of the value, as JavaScriptSerializer writes it.
         /// </summary>
-        private static string JsonValue(object value) { return new JavaScriptSerializer().Serialize(value); }
+        private static string JsonValue(object value) { return Sollenia.PlatformSupport.JsonSerializer.Serialize(value); }
         private bool Owns(BrowserWindow window) { return window.dataPath == dataPath && window.Ready; }
         private void ShowMessagesPanel() { ShowNextNotification(); }
         private void ShowToast(string text) { DownloadStatus(text); }
