@@ -37,7 +37,7 @@ namespace Sollenia.SharedUi
             // Stubs the page helper so the result depends only on the fields checked here, with
             // the document id taken from the live page.
             await core.ExecuteScriptAsync(@"window.solleniaHostReadingConversation=r=>r.account==='7'&&r.documentId===solleniaHostInfo.documentId&&r.threadType==='direct'&&r.threadId==='42';");
-            var notification=new Func<string,string,string,NotificationItem>((account,document,peer)=>new NotificationItem{Account=account,DocumentId=document,Kind="message",Id="message:3",Thread=peer,Title="Exact test",Body="Historic gate"});
+            var notification=new Func<string,string,string,NotificationItem>((account,document,peer)=>new NotificationItem{Account=account,DocumentId=document,Kind="message",Id="message:3",Url=Policy.Origin+"/?p=messages&with="+peer,Epoch=notificationGeneration,Title="Exact test",Body="Historic gate"});
             checks["exactFocusedConversationCanSuppress"]=await ReadingConversation(notification("7",doc,"42"));
             checks["differentPeerStillNotifies"]=!await ReadingConversation(notification("7",doc,"43"));
             checks["differentAccountCannotSuppress"]=!await ReadingConversation(notification("8",doc,"42"));

@@ -39,13 +39,15 @@ namespace Sollenia.SharedUi
             // a url. The minute is (id - 900) % 60, so 900 gives 21:00 and 914 gives 21:14.
             Func<int, bool, object> item = (id, col) => new
             {
+                schema = 1,
                 type = "sollenia.notification",
-                doc = doc,
-                site = "7",
-                id = id.ToString(),
+                documentId = doc,
+                account = "7",
+                id = "message:" + id,
                 url = Policy.Origin + "/?p=messages&with=" + (col ? "42" : "77"),
                 title = col ? "Ольга" : "Максим",
-                text = col ? "Немає в мережі" : "Перше нове повідомлення може бути довгим, і воно не повинно штовхати Всі.",
+                body = col ? "Немає в мережі" : "Перше нове повідомлення може бути довгим, і воно не повинно штовхати Всі.",
+                actions = new[] { "reply", "read" },
                 time = "21:" + ((id - 900) % 60).ToString("00")
             };
             await post(item(900, true));
@@ -86,7 +88,7 @@ namespace Sollenia.SharedUi
                 compactTicket.HasDraft;
 
             // Cards 900 and 901 come from the same peer and url but must stay two separate cards.
-            var independent = visibleNotifications.First(card => card.Item.Id == "901");
+            var independent = visibleNotifications.First(card => card.Item.Id == "message:901");
             checks["samePeerMessagesKeepIndependentCards"] =
                 compactTicket.Item.Url == independent.Item.Url &&
                 compactTicket.Item.Id != independent.Item.Id;
@@ -96,7 +98,7 @@ namespace Sollenia.SharedUi
                 visibleNotifications.Count == 2 &&
                 compactTicket.IsVisible &&
                 compactTicket.HasDraft &&
-                visibleNotifications.Any(card => card.Item.Id == "900");
+                visibleNotifications.Any(card => card.Item.Id == "message:900");
             var acceptedKnown = QaNotificationsAccepted;
             // Reposts id 902, which is already shown. The accepted counter must not move.
             await post(item(902, false));
@@ -139,7 +141,7 @@ namespace Sollenia.SharedUi
 
             // Unix time in seconds plus 60, so the sample call stays live for a minute.
             var expires = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds + 60L;
-            await post(new { v = 1, type = "sollenia.notification", doc = doc, site = "7", id = "call:4123456789abcdef0123456789abcdef", kind = "call", title = "Вхідний дзвінок", subtitle = "Олена", url = Policy.Origin + "/?p=messages&with=42", actions = new[] { "answer", "decline" }, callKind = "video", expiresAt = expires, realtime = true });
+            await post(new { schema = 1, type = "sollenia.notification", documentId = doc, account = "7", id = "call:4123456789abcdef0123456789abcdef", kind = "call", title = "Вхідний дзвінок", body = "Олена", url = Policy.Origin + "/?p=messages&with=42", actions = new[] { "answer", "decline" }, callKind = "video", expiresAt = expires, realtime = true });
             // The call is expected to become the pinned ticket and to show on screen even while
             // the stack is scrolled.
             await WaitQa(() => ticket.Item.Kind == "call" && ticket.IsExposed, 5000);
@@ -169,7 +171,7 @@ namespace Sollenia.SharedUi
             }
             // Ending the call takes it out of the stack. The fourteen message cards must remain
             // and the first draft must be kept.
-            await post(new { v = 1, type = "sollenia.notification.callend", doc = doc, site = "7", id = "call:4123456789abcdef0123456789abcdef" });
+            await post(new { schema = 1, type = "sollenia.notification.callend", documentId = doc, account = "7", id = "call:4123456789abcdef0123456789abcdef" });
             checks["callEndKeepsAllMessageCards"] =
                 visibleNotifications.Count == 14 && notificationStack.CallCount == 0 && compactTicket.HasDraft;
 
@@ -179,13 +181,13 @@ namespace Sollenia.SharedUi
             var ownedNotifications = visibleNotifications.ToArray();
             // A session message for another site stands in for an account switch. Every card must
             // go, drafts included.
-            await post(new { v = 1, type = "sollenia.notification.session", doc = doc, site = "8" });
+            await post(new { schema = 1, type = "sollenia.notification.session", documentId = doc, account = "8" });
             checks["accountSwitchClearsEveryStackCard"] = visibleNotifications.Count == 0 && ownedNotifications.All(card => !card.IsVisible);
             checks["removedStackCardCannotSend"] = !(await PerformNotificationAction(compactItem, "reply", "blocked")).Ok;
 
             // Switches back and posts two fresh cards. Closing the host this time must close every
             // card and clear the timer, leaving no orphan windows.
-            await post(new { v = 1, type = "sollenia.notification.session", doc = doc, site = "7" });
+            await post(new { schema = 1, type = "sollenia.notification.session", documentId = doc, account = "7" });
             await post(item(915, true));
             await post(item(916, false));
             var liveOwnedCards = visibleNotifications.ToArray();

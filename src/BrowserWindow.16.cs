@@ -39,21 +39,25 @@ namespace Sollenia.SharedUi
             {
                 return new
                 {
+                    schema = 1,
+                    type = "sollenia.notification",
                     kind = "call",
                     id = id,
                     account = account,
                     documentId = doc,
-                    expiry = expiry,
+                    expiresAt = expiry,
+                    url = Policy.Origin + "/?p=messages&with=42",
                     title = "Синхронизированный",
                     body = "Готово",
-                    actions = StringOrderedPairs(("answer", "Ответить"))
+                    actions = new[] { "answer" }
                 };
             };
             Func<string, string, string, object> syncEvent = delegate (string account, string id, string documentId)
             {
                 return new
                 {
-                    kind = "sollenia.notification.sync",
+                    schema = 1,
+                    type = "sollenia.notification.callend",
                     account = account,
                     id = id,
                     documentId = documentId
@@ -74,8 +78,8 @@ namespace Sollenia.SharedUi
             await post(new
             {
                 schema = 1,
-                kind = "sollenia.notification.session",
-                session = doc,
+                type = "sollenia.notification.session",
+                documentId = doc,
                 account = "7"
             });
             await post(callReport("7", syncBegin));
@@ -133,8 +137,8 @@ namespace Sollenia.SharedUi
             await post(new
             {
                 schema = 1,
-                kind = "sollenia.notification.session",
-                session = doc,
+                type = "sollenia.notification.session",
+                documentId = doc,
                 account = "8"
             });
             // Reuses syncBegin, already dismissed for account 7, to prove the dismissal is held
@@ -148,8 +152,8 @@ namespace Sollenia.SharedUi
             await post(new
             {
                 schema = 1,
-                kind = "sollenia.notification.session",
-                session = doc,
+                type = "sollenia.notification.session",
+                documentId = doc,
                 account = "7"
             });
             // Switching back to account 7 must bring back its earlier dismissal of syncBegin.

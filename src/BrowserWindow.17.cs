@@ -109,7 +109,7 @@ namespace Sollenia.SharedUi {
             result["uncertainReplyCannotResendOrMarkRead"]=behind.QaUncertainSafe;
             // Unix time in seconds plus 60, so the call expires one minute from now.
             var until=(long)(DateTime.UtcNow-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds+60;
-            await showNotification(new{schema=1, type="sollenia.notification", documentId=doc, account="7", id="call:1123456789abcdef0123456789abcdef", kind="call", title="Вхідний дзвінок", body="Іван", url=message.url, actions=new[]{"answer","decline"}, media="audio", expiresAt=until, qa=true});
+            await showNotification(new{schema=1, type="sollenia.notification", documentId=doc, account="7", id="call:1123456789abcdef0123456789abcdef", kind="call", title="Вхідний дзвінок", body="Іван", url=message.url, actions=new[]{"answer","decline"}, callKind="audio", expiresAt=until, qa=true});
             // Two panels are expected: the reply panel with the draft still in it, and the new
             // call panel.
             await WaitQa(()=>visibleNotifications.Count==2, 5000);
@@ -130,7 +130,7 @@ namespace Sollenia.SharedUi {
             await showNotification(new{schema=1, type="sollenia.notification.session", documentId=doc, account="7"});
             RestoreWindow();
             var now=(long)(DateTime.UtcNow-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds;
-            await showNotification(new{schema=1, type="sollenia.notification", documentId=doc, account="7", id="call:0123456789abcdef0123456789abcdef", kind="call", title="Вхідний відеодзвінок", body="Тарас · локальна перевірка", url=message.url, actions=new[]{"answer","decline"}, media="video", expiresAt=now+60, qa=true});
+            await showNotification(new{schema=1, type="sollenia.notification", documentId=doc, account="7", id="call:0123456789abcdef0123456789abcdef", kind="call", title="Вхідний відеодзвінок", body="Тарас · локальна перевірка", url=message.url, actions=new[]{"answer","decline"}, callKind="video", expiresAt=now+60, qa=true});
             await WaitQa(()=>ticket!=null, 5000);
             result["incomingCallNamedAndPersistent"]=ticket.QaText.Contains("Тарас") && shownNotification.Kind=="call" && shownNotification.CanAnswer && shownNotification.CanDecline;
             result["videoCallClearlyLabeled"]=ticket.QaCallLabel=="Вхідний відеодзвінок" && ticket.QaAvatarSize==52 && ticket.QaOpenVisible;

@@ -139,7 +139,6 @@ namespace Sollenia.SharedUi
         private bool hf() { return visibleNotifications.Count == 0; }
         private bool QaNotificationsReady { get { return Ready && view.CoreWebView2.Source == lastGood && pendingNotifications.Count == 0 && visibleNotifications.Count == 0; } }
         private bool QaActionsReady { get { return ticket != null && ticket.IsVisible && ticket.QaReplyVisible && !ticket.QaBusy; } }
-        private static string[][] StringOrderedPairs(params (string, string)[] pairs) { return pairs.Select(pair => new[] { pair.Item1, pair.Item2 }).ToArray(); }
         private static void OnIdentity(Task<string> proof) { var observed = proof.Exception; }
     }
 }

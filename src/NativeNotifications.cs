@@ -6,7 +6,6 @@ using System.Windows.Forms;
 namespace Sollenia.SharedUi {
     internal sealed class NotificationItem {
         public string Account, Id, Title, Body, Url, Kind, Avatar, DocumentId, CallKind, ConversationType, ConversationId;
-        public string Thread;
         public long ResultId, AcknowledgedThrough;
         public int Epoch;
         public bool Test, Silent, CanReply, CanRead, CanAnswer, CanDecline;

@@ -63,15 +63,15 @@ namespace Sollenia.SharedUi {
   /// </summary>
   public Preferences(string directory){path=Path.Combine(directory,"host-settings.json");try{var loaded=new JavaScriptSerializer().Deserialize<Dictionary<string,bool>>(File.ReadAllText(path));if(loaded!=null)Permissions=loaded;}catch{}}
   /// <summary>
-  /// Writes a temporary file first and then replaces or moves it, so a failed write leaves the old
-  /// settings intact; failure returns false.
-  /// </summary>
-  /// <summary>
   /// A missing preference counts as enabled; only an explicit false turns notifications off.
   /// </summary>
   public bool NotificationsEnabled{get{bool value;return !Permissions.TryGetValue("host.notifications",out value)||value;}}
   public string NotificationHost{get{return new Uri(Policy.Origin).Host;}}
   public void RecordNotificationPermission(bool allowed){Permissions["host.notifications"]=allowed;Save();}
+  /// <summary>
+  /// Writes a temporary file first and then replaces or moves it, so a failed write leaves the old
+  /// settings intact; failure returns false.
+  /// </summary>
   public bool Save(){try{var temporary=path+".tmp";File.WriteAllText(temporary,new JavaScriptSerializer().Serialize(Permissions));if(File.Exists(path))File.Replace(temporary,path,null);else File.Move(temporary,path);return true;}catch{return false;}}
  }
  /// <summary>
