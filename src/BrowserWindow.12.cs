@@ -73,8 +73,8 @@ namespace Sollenia.SharedUi
             checks["stuckVisibilityCheckIsBounded"]=(timeoutResult=="false")&&(watch.ElapsedMilliseconds<2000);
             // The late "true" arrives after the bound has already answered, and it must not change
             // that answer.
-            unavailable.SetResult("true");await Task.Delay(20);
-            checks["lateVisibilityResultCannotSuppress"]=(timeoutResult=="false");
+            await core.ExecuteScriptAsync("window.solleniaHostReadingConversation=r=>{const end=Date.now()+1500;while(Date.now()<end);return true;}");
+            checks["lateVisibilityResultCannotSuppress"]=!await ReadingConversation(notification("7",doc,"42"));
             // A faulted page check is treated as not reading, so the message still notifies.
             var failed=new TaskCompletionSource<string>(); failed.SetException(new InvalidOperationException("Isolated unavailable renderer"));
             checks["visibilityFailureStillNotifies"]=(await BoundedConversationRead(failed.Task)=="false");

@@ -109,6 +109,8 @@ internal sealed partial class BrowserWindow : Window
    private async Task Recover()
    {
       if (Ready) view.Source = new Uri(failedTarget, UriKind.Absolute);
+      // A broken or failed view is never Ready; Reload recovers it in place or rebuilds it.
+      else await Reload();
    }
 
    private void ShowSettings()
@@ -135,7 +137,7 @@ internal sealed partial class BrowserWindow : Window
       AddUpdateSettings(panel, dialog);
       panel.Children.Add(Tool("Завантаження", () => { if (Ready) view.CoreWebView2.OpenDefaultDownloadDialog(); }));
       panel.Children.Add(Tool("Оновити сторінку", async () => { if (await MayLeave() && Ready) view.Reload(); }));
-      panel.Children.Add(Tool("Скинути збережені рішення про дозволи", () => { preferences.Permissions.Clear(); preferences.Save(); ShowToast("Рішення збережено"); }));
+      panel.Children.Add(Tool("Скинути збережені рішення про дозволи", () => { foreach (string key in preferences.Permissions.Keys.Where(k => k.StartsWith(Policy.Origin + "|")).ToArray()) preferences.Permissions.Remove(key); preferences.Save(); ShowToast("Рішення збережено"); }));
       panel.Children.Add(Tool("Вийти із застосунку", () => ExitApplication().ContinueWith(_ => { }, TaskScheduler.FromCurrentSynchronizationContext())));
       Button close = Tool("Готово", dialog.Close); close.Margin = new Thickness(3, 12, 3, 0); panel.Children.Add(close);
       // A stack panel may legitimately be as tall as the monitor work area.

@@ -116,7 +116,7 @@ namespace Sollenia.SharedUi
         try
         {
             string raw=await BoundedConversationRead(view.ExecuteScriptAsync("fetch('/index.php?p=api&act=mobile_account',{headers:{'Accept':'application/json'}}).then(r=>r.text())"));
-            Dictionary<string,object> data=raw==null?null:Json.Deserialize(raw) as Dictionary<string,object>;
+            Dictionary<string,object> data=raw==null?null:Json.Deserialize(Json.Deserialize(raw) as string) as Dictionary<string,object>;
             // Authentication needs both the authenticated flag and a serial equal, by ordinal
             // comparison, to the account captured by the caller. A missing key or an unparsable
             // reply counts as not authenticated.
@@ -234,7 +234,8 @@ namespace Sollenia.SharedUi
         var done=new ManualResetEvent(false);
         // The condition is polled every 50 ms on the dispatcher thread. The returned task ends
         // when the condition holds or after limit milliseconds, whichever comes first.
-        Dispatcher.BeginInvoke(new Action(delegate{var timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(50)};timer.Tick+=delegate{if(condition()){timer.Stop();done.Set();}};timer.Start();}));
+        // The polling stops then too.
+        Dispatcher.BeginInvoke(new Action(delegate{var timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(50)};var watch=Stopwatch.StartNew();timer.Tick+=delegate{if(condition()){timer.Stop();done.Set();}else if(watch.ElapsedMilliseconds>=limit){timer.Stop();}};timer.Start();}));
         return Task.Run(delegate{done.WaitOne(limit);});
     }
     private static void SaveCard(DesktopNotificationCard card,string file,double dpi=96)

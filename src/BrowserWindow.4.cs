@@ -190,7 +190,7 @@ namespace Sollenia.SharedUi
                     broken = false;
                     HideNotice();
                     status.Text = "Свої у Європі · 3.1.14";
-                    if (navigate && !qa) Go(lastGood);
+                    if (navigate && !qa) Go(failedTarget);
                     // Update checks are skipped for popups and test runs.
                     if (!popup && !qa) await CheckForUpdates(false);
                 }

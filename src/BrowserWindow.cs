@@ -286,9 +286,9 @@ namespace Sollenia.SharedUi
             string source = e.OriginalSourceFrameInfo != null && e.OriginalSourceFrameInfo.Source != null && !IsUnknown(e.OriginalSourceFrameInfo.Source) ? e.OriginalSourceFrameInfo.Source : e.Uri;
             if (string.IsNullOrEmpty(source) && view.Source != null) source = view.Source.AbsoluteUri;
             // A pop-up opens in-app only when the source is trusted and the target is trusted or a
-            // trusted blob. An unknown source is allowed only to offer an external link.
+            // trusted blob. A trusted or unknown source may only offer an external link otherwise.
             bool trusted = !IsUnknown(source) && Policy.Trusted(source) && (Policy.Trusted(e.Uri) || Policy.TrustedBlob(e.Uri));
-            bool external = IsUnknown(source) && Policy.External(e.Uri);
+            bool external = (IsUnknown(source) || Policy.Trusted(source)) && Policy.External(e.Uri);
             if (!trusted && !external) { status.Text = "Куди: нове вікно заблоковано. Джерело не є сторінкою застосунка."; return; }
             if (!trusted) { OfferExternal(e.Uri); return; }
             // The deferral holds the request open until the child window's WebView2 exists. It is
