@@ -17,7 +17,7 @@ namespace Sollenia.SharedUi
         /// </summary>
         public async Task<Dictionary<string, object>> TryDesktopSmokeAllAsync()
         {
-            string raw = await _view.ExecuteScriptAsync("JSON.stringify((window.qaDesktopSmokeAll && window.qaDesktopSmokeAll()) || null)");
+            string raw = await view.ExecuteScriptAsync("JSON.stringify((window.qaDesktopSmokeAll && window.qaDesktopSmokeAll()) || null)");
             if (String.IsNullOrWhiteSpace(raw) || raw == "null") return null;
             string text = raw;
             // ExecuteScriptAsync returns JSON, so a string result arrives quoted and escaped;

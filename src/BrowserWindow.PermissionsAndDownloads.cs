@@ -46,7 +46,7 @@ namespace Sollenia.SharedUi
             {
                 try
                 {
-                    child = new BrowserWindow(restricted, true, dataPath, environment, preferences);
+                    child = new BrowserWindow(qa, true, dataPath, environment, preferences);
                     child.Show();
                     await child.Initialize(false);
                     // The new core is handed over only if the child became ready and this window
@@ -80,8 +80,8 @@ namespace Sollenia.SharedUi
                     status.Text = "Сповіщеннями керує застосунок Windows.";
                 return;
             }
-            // Restricted windows never prompt and keep the Deny already set.
-            if (restricted) return;
+            // QA windows never prompt and keep the Deny already set.
+            if (qa) return;
             CoreWebView2Deferral deferral = e.GetDeferral();
             bool gateTaken = false;
             try
@@ -189,7 +189,7 @@ namespace Sollenia.SharedUi
                 failedTarget = lastGood;
                 if (noticeIsDownloadAbort && noticeNavigationId == downloadNavigationId) HideNotice();
             }
-            if (!Policy.Download(e.DownloadOperation.Uri) || !Ready || !Policy.Trusted(view.CoreWebView2.Source) || restricted)
+            if (!Policy.Download(e.DownloadOperation.Uri) || !Ready || !Policy.Trusted(view.CoreWebView2.Source) || qa)
             {
                 DownloadStatus("Завантаження скасовано. Сторінка залишається відкритою.");
                 return;

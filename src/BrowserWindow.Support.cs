@@ -6,15 +6,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace Sollenia.SharedUi
 {
     internal sealed partial class BrowserWindow : Window
     {
         // Names the callers use for members that stand in the other files under another name.
-        private bool restricted { get { return qa; } }
-        private WebView2 _view { get { return view; } }
         private Uri StartUri { get { return new Uri(Policy.AfterLogin); } }
         private Task<bool> ConfirmLeaveHomeEditorAsync() { return MayLeave(); }
         internal Task<Dictionary<string, object>> RunRichQa(string directory) { return RunQaSelfTests(directory); }
@@ -119,7 +116,7 @@ namespace Sollenia.SharedUi
         private Task QaQueuedGroupNotifications(Dictionary<string, object> checks, string doc, Func<object, Task> post)
         {
             qaDocument = doc;
-            return Qa(checks, doc, post);
+            return RunGroupNotificationQa(checks, doc, post);
         }
         private object Desktop(string title, int id, string group = null)
         {
@@ -131,12 +128,11 @@ namespace Sollenia.SharedUi
                 conversationType = group == null ? "" : "group", conversationId = group ?? ""
             };
         }
-        private bool ha() { return IsVisible && IsActive && WindowState != WindowState.Minimized; }
-        private bool hb() { return visibleNotifications.Count == 1; }
-        private bool hc() { return visibleNotifications.Count == 2; }
-        private static bool hd(DesktopNotificationCard card) { return card.Item.ConversationType == "group"; }
-        private bool he() { return visibleNotifications.Count == 3; }
-        private bool hf() { return visibleNotifications.Count == 0; }
+        private bool WindowInForeground() { return IsVisible && IsActive && WindowState != WindowState.Minimized; }
+        private bool HasTwoNotifications() { return visibleNotifications.Count == 2; }
+        private static bool IsGroupNotice(DesktopNotificationCard card) { return card.Item.ConversationType == "group"; }
+        private bool HasThreeNotifications() { return visibleNotifications.Count == 3; }
+        private bool HasNoNotification() { return visibleNotifications.Count == 0; }
         private bool QaNotificationsReady { get { return Ready && view.CoreWebView2.Source == lastGood && pendingNotifications.Count == 0 && visibleNotifications.Count == 0; } }
         private bool QaActionsReady { get { return ticket != null && ticket.IsVisible && ticket.QaReplyVisible && !ticket.QaBusy; } }
         private static void OnIdentity(Task<string> proof) { var observed = proof.Exception; }
