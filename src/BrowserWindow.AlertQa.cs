@@ -61,12 +61,11 @@ namespace Sollenia.SharedUi {
             await Task.Delay(500);
             result["differentConversationAlertsWhileMailOpen"]=QaNotificationsAccepted==accepted+2;
             const string call="{id:'0123456789abcdef0123456789abcdef',peerId:43,name:'Тестовий виклик · локальна перевірка',kind:'audio',serverTime:1000,ringUntil:1060}";
-            var id=await view.CoreWebView2.ExecuteScriptAsync("solleniaHostNotifyCall("+call+")");
-            string trustedShadow=id;
+            var callReply=await view.CoreWebView2.ExecuteScriptAsync("solleniaHostNotifyCall("+call+")");
             await Task.Delay(800);
             // The script result arrives as JSON text, so a JavaScript true compares equal to the
             // string "true".
-            result["callProducerAcceptedAndPrioritized"]=trustedShadow=="true"&&shownNotification!=null&&shownNotification.Kind=="call";
+            result["callProducerAcceptedAndPrioritized"]=callReply=="true"&&shownNotification!=null&&shownNotification.Kind=="call";
             int callAccepted=QaNotificationsAccepted;
             // Sending the same call id again must not raise the accepted count.
             await view.CoreWebView2.ExecuteScriptAsync("solleniaHostNotifyCall("+call+")");

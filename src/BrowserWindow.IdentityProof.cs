@@ -14,7 +14,7 @@ namespace Sollenia.SharedUi
         /// with exactly this account within 9 seconds, while the same document is still loaded and
         /// the view is still ready.
         /// </summary>
-        private async Task<bool> QaProofsConcurrentlyAsync(string account)
+        private async Task<bool> ConfirmSignedInAccountAsync(string account)
         {
             if (!Ready || !Policy.Trusted(view.CoreWebView2.Source)) return false;
             var challenge = Guid.NewGuid().ToString("N");

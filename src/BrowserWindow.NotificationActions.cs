@@ -14,7 +14,7 @@ namespace Sollenia.SharedUi {
             RestoreWindow();
             // Test notifications skip the account check. Real ones must match the signed-in
             // account before the chat opens.
-            if (!item.Test && !await QaProofsConcurrentlyAsync(item.Account)) return false;
+            if (!item.Test && !await ConfirmSignedInAccountAsync(item.Account)) return false;
             if (!await MayLeave(false)) return false;
             // Leaving the page may have waited on the user, so the notification is checked again
             // before navigating.
@@ -39,7 +39,7 @@ namespace Sollenia.SharedUi {
                 return new NotificationActionResult { Error = "Введіть відповідь до 3000 символів." };
             // Identity is checked after input validation. The notification is checked again
             // because the await may outlast a newer notification.
-            if (!await QaProofsConcurrentlyAsync(item.Account) || !CurrentNotification(item))
+            if (!await ConfirmSignedInAccountAsync(item.Account) || !CurrentNotification(item))
                 return new NotificationActionResult { Error = "Не вдалося підтвердити акаунт. Відкрийте застосунок." };
             if (action == "answer") RestoreWindow();
             var generation = notificationGeneration;
@@ -105,7 +105,7 @@ namespace Sollenia.SharedUi {
             return false;
         }
 
-        async void NotificationClicked(NotificationItem item) {
+        async void DisplayUnlessReading(NotificationItem item) {
             if (!CurrentNotification(item)) return;
             var reading = await ReadingConversation(item);
             // Nothing is displayed when the chat is already being read in an active window, or

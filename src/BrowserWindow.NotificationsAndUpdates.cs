@@ -65,7 +65,7 @@ namespace Sollenia.SharedUi
             return;
         }
         if(disposed){return;}
-        NotificationClicked(item);
+        DisplayUnlessReading(item);
     }
     private void DisplayNotification(NotificationItem item)
     {

@@ -57,9 +57,9 @@ namespace Sollenia.SharedUi
             int epoch=documentEpoch;
             // The read is started before the epoch is bumped, so the change lands while the call
             // is in flight; the gate must then refuse to suppress.
-            var async=ReadingConversation(notification("7",doc,"42"));
+            var inFlightRead=ReadingConversation(notification("7",doc,"42"));
             documentEpoch++;
-            checks["documentChangingDuringAsyncReadStillNotifies"]=!await async;
+            checks["documentChangingDuringAsyncReadStillNotifies"]=!await inFlightRead;
             // Restores the epoch so the later checks run against the current document.
             documentEpoch=epoch;
             await core.ExecuteScriptAsync("delete window.solleniaHostReadingConversation");

@@ -47,7 +47,7 @@ await view.CoreWebView2.ExecuteScriptAsync(
 }catch{}
 }
 
-async void CkeckDockForNavigation(){await CheckForUpdates(false);}
+async void CheckForUpdatesAfterNavigation(){await CheckForUpdates(false);}
 
 async void OnWebMessage(object sender,CoreWebView2WebMessageReceivedEventArgs e){
 CoreWebView2 core=sender as CoreWebView2;
