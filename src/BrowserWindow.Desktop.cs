@@ -433,7 +433,7 @@ internal sealed partial class BrowserWindow : Window
    {
       // Messages are accepted only from the current core while the bridge proof is active, and
       // only from portal index pages with a p= query.
-      if (disposed || sender != view.CoreWebView2 || !notificationBridgeProofActive || !e.Source.StartsWith("https://portal.example/index.php?p=", StringComparison.OrdinalIgnoreCase)) return;
+      if (disposed || sender != view.CoreWebView2 || !notificationBridgeProofActive || !e.Source.StartsWith(Policy.Origin + "/index.php?p=", StringComparison.OrdinalIgnoreCase)) return;
       try
       {
          // The payload may be wrapped in a "data" object; otherwise the top-level object itself is

@@ -98,7 +98,7 @@ namespace Sollenia.SharedUi
                     if (!TrustedPermissionContext(core, requestUri)) return;
                     // The key holds one fixed origin plus the permission kind, so a remembered
                     // choice applies per kind, not per requesting page.
-                    string key = "https://portal.example|" + e.PermissionKind;
+                    string key = Policy.Origin + "|" + e.PermissionKind;
                     bool remembered;
                     if (preferences.Permissions.TryGetValue(key, out remembered))
                     {

@@ -31,34 +31,34 @@ namespace Sollenia.SharedUi
                     // request.
                     cancellation.CancelAfter(TimeSpan.FromSeconds(25));
                     var cancellationToken = cancellation.Token;
-                    var request = WindowsUpdatePolicy.Request("https://updates.example/downloads/apps/windows-latest.json");
+                    var request = WindowsUpdatePolicy.Request(WindowsUpdatePolicy.ManifestUrl);
                     using (var registration = cancellationToken.Register(request.Abort))
                     using (var response = (System.Net.HttpWebResponse)await request.GetResponseAsync())
                     {
-                        WindowsUpdatePolicy.CheckResponse(response, "https://updates.example/downloads/apps/windows-latest.json", -1L);
+                        WindowsUpdatePolicy.CheckResponse(response, WindowsUpdatePolicy.ManifestUrl, -1L);
                         // ContentLength is -1 when the server sends no length, so this only
                         // rejects declared oversize; the loop below enforces the 64 KiB limit on
                         // the bytes actually read.
-                        if (response.ContentLength > 65536) throw new InvalidDataException("manifest_size");
+                        if (response.ContentLength > WindowsUpdatePolicy.ManifestLimit) throw new InvalidDataException("manifest_size");
                         using (var stream = response.GetResponseStream()) using (var buffer = new MemoryStream())
                         {
                             var chunk = new byte[4096]; int read;
                             while ((read = await stream.ReadAsync(chunk, 0, chunk.Length, cancellationToken)) > 0)
                             {
-                                if (buffer.Length + read > 65536) throw new InvalidDataException("manifest_size");
+                                if (buffer.Length + read > WindowsUpdatePolicy.ManifestLimit) throw new InvalidDataException("manifest_size");
                                 buffer.Write(chunk, 0, read);
                             }
                             // The decoder throws on invalid UTF-8 instead of substituting
                             // characters, so a corrupt manifest fails the check rather than
                             // parsing garbage.
-                            release = WindowsUpdatePolicy.Parse(new System.Text.UTF8Encoding(false, true).GetString(buffer.ToArray()), "3.1.14", 324);
+                            release = WindowsUpdatePolicy.Parse(new System.Text.UTF8Encoding(false, true).GetString(buffer.ToArray()), Policy.Version, WindowsUpdatePolicy.CurrentCode);
                         }
                     }
                 }
                 updateLastCheck = DateTime.UtcNow;
                 // Version code 324 is the running build; a match clears any previously found or
                 // downloaded release.
-                if (release.VersionCode == 324)
+                if (release.VersionCode == WindowsUpdatePolicy.CurrentCode)
                 {
                     updateReady = updateAvailable = null; updatePackage = "";
                     UpdateText("Установлена найновіша версія.", "current"); return;
